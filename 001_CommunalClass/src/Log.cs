@@ -1,6 +1,7 @@
 using System.Timers;
 using System.Windows.Forms;
 using System.Diagnostics;
+using System.IO;
 
 namespace CommunalClass
 {
@@ -37,5 +38,23 @@ namespace CommunalClass
         // 摘要:
         //     追蹤訊息。這個等級實際上會比除錯更低。它最接近於「是的，我清楚知道程式都做了什麼」的狀態。
         Trace
+    }
+
+    public class LogsRecord
+    {
+        private static object writeLock = new object();
+
+        /// <summary>
+        /// 寫入log：程式目錄下的Log資料夾，每個logName每天一個檔案
+        /// </summary>
+        public static void write(string logName, string content)
+        {
+            string logPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Log");
+            lock (writeLock) //多個執行緒同時寫入
+            {
+                Directory.CreateDirectory(logPath);
+                txtFileProcess.writeLog(Path.Combine(logPath, logName + ".txt"), content, true);
+            }
+        }
     }
 }

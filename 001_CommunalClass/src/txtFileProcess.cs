@@ -9,7 +9,7 @@ namespace CommunalClass
             string WriteTime = "[" + DateTime.Now.ToString("MM-dd HH:mm:ss") + "] ";
             string editContent = WriteTime + content + "\r\n";
             if (autoByDate)
-                FilePath = FilePath.ToLower().Replace(".txt", DateTime.Now.ToString("yyyyMMdd") + ".txt");
+                FilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FilePath), System.IO.Path.GetFileName(FilePath).ToLower().Replace(".txt", DateTime.Now.ToString("yyyyMMdd") + ".txt"));
             try
             {
                 System.IO.StreamWriter sw = new System.IO.StreamWriter(FilePath, true, System.Text.Encoding.UTF8); //檔案存在顯示附加寫入
