@@ -57,7 +57,7 @@ namespace CommunalClass
                     if (extention == ".exe" || extention == ".dll")
                     {
                         System.Diagnostics.FileVersionInfo f = System.Diagnostics.FileVersionInfo.GetVersionInfo(file);
-                        string fileName = file.Substring(file.LastIndexOf("\\") + 1);
+                        string fileName = Path.GetFileName(file);
                         if (retStr == "")
                             retStr = fileName + "|" + f.ProductVersion;
                         else

@@ -422,9 +422,7 @@ namespace CommunalClass
                     default:
                         if (c < ' ')
                         {
-                            string t = new string(c, 1);
-                            string s1 = "000" + int.Parse(t, System.Globalization.NumberStyles.HexNumber);
-                            sb.Append("\\\\u" + s1.Substring(s1.Length - 4));
+                            sb.Append("\\u" + ((int)c).ToString("x4"));
                         }
                         else
                         {
