@@ -122,6 +122,7 @@ namespace Security.Tests
         {
             ObjectSaveClass.save(new[] { "a", "b" }, "plainSave");
             Assert.Equal(new[] { "a", "b" }, ObjectSaveClass.getSaved("plainSave"));
+            Assert.True(File.Exists(Path.Combine(Folder, "plainSave.osc")));
 
             ObjectSaveClass.save(Table("saved"), "tableSave", true);
             DataTable table = (DataTable)ObjectSaveClass.getSaved("tableSave", true);

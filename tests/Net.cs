@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using DordaTec;
 using Xunit;
@@ -21,14 +22,78 @@ namespace Security.Tests
         /// </summary>
         public static int Start(TCPServer server)
         {
-            Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            listener.Listen(100);
+            Socket listener = Listener();
             typeof(TCPServer).GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, listener);
             server.capacity = 10;
             server.init();
             server.StartAccept();
             return ((IPEndPoint)listener.LocalEndPoint).Port;
+        }
+
+        /// <summary>
+        /// A server of a new install: the firewall's saved settings are deleted first.
+        /// </summary>
+        public static TCPServer NewServer()
+        {
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetSecure.osc"));
+            return new TCPServer();
+        }
+
+        public static Socket Listener()
+        {
+            Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            listener.Listen(100);
+            return listener;
+        }
+
+        public static Socket Connect(int port)
+        {
+            Socket peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            peer.ReceiveTimeout = 5000;
+            peer.Connect(IPAddress.Loopback, port);
+            return peer;
+        }
+
+        public static byte[] Frame(int tid, string body)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(body);
+            byte[] frame = new byte[data.Length + 8];
+            BitConverter.GetBytes(tid).CopyTo(frame, 0);
+            BitConverter.GetBytes(data.Length).CopyTo(frame, 4);
+            data.CopyTo(frame, 8);
+            return frame;
+        }
+
+        /// <summary>
+        /// Reads count bytes; null when the other side closes the connection first.
+        /// </summary>
+        public static byte[] Read(Socket peer, int count)
+        {
+            byte[] data = new byte[count];
+            for (int got = 0, n; got < count; got += n)
+            {
+                try { n = peer.Receive(data, got, count - got, SocketFlags.None); }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { return null; }
+                if (n == 0) return null;
+            }
+            return data;
+        }
+
+        /// <summary>
+        /// Sends one frame on a new connection: true when it comes back, false when the server
+        /// closes the connection.
+        /// </summary>
+        public static bool Echoes(int port)
+        {
+            using (Socket peer = Connect(port))
+            {
+                peer.Send(Frame(3, "echo"));
+                byte[] reply = Read(peer, 12);
+                if (reply == null) return false;
+                Assert.Equal(Frame(3, "echo"), reply);
+                return true;
+            }
         }
 
         public static bool WaitFor(Func<bool> done, int ms = 5000)

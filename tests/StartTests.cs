@@ -29,7 +29,7 @@ namespace Security.Tests
         [Fact]
         public void ServerEchoesAFrameBackToTheClient()
         {
-            TCPServer server = new TCPServer();
+            TCPServer server = Net.NewServer();
             server.receiveEvent += (tid, s, peer) => server.send(tid, s, peer);
             int port = Net.Start(server);
             TCPClient client = new TCPClient("127.0.0.1", port, 1024);

@@ -96,7 +96,7 @@ namespace CommunalClass
 
         private static string getFilePath(string saveName)
         {
-            return AppDomain.CurrentDomain.BaseDirectory + saveName + ".osc";
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, saveName + ".osc");
         }
     }
 }
