@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 using DordaTec;
 using Xunit;
 
@@ -103,6 +104,20 @@ namespace Security.Tests
         {
             int port;
             TCPServer server = Guarded(out port, blanks: 2, blankTimeOut: 200);
+            Socket[] active = new Socket[8];
+            for (int i = 0; i < active.Length; i++)
+            {
+                active[i] = Net.Connect(port);
+                active[i].Send(Net.Frame(3, "echo"));
+            }
+            Thread.Sleep(400);
+            foreach (Socket peer in active)
+            {
+                peer.Send(Net.Frame(3, "echo"));
+                Assert.NotNull(Net.Read(peer, 24));
+                peer.Close();
+            }
+
             for (int i = 0; i < 2; i++)
             {
                 Assert.Equal("No list", server.BlackList);

@@ -361,6 +361,7 @@ namespace DordaTec
             Socket s = e.AcceptSocket;
 
             ((InnerToken)arg.UserToken).socket = s;
+            ((InnerToken)arg.UserToken).autoReset = new AutoResetEvent(false);
             bool willRaiseEvent = false;
             try
             {
@@ -393,8 +394,6 @@ namespace DordaTec
             //无活动超时处理
             if (EnabledFirewall)
             {
-                ((InnerToken)arg.UserToken).autoReset = new AutoResetEvent(false);
-
                 if (_bvBlankTimeOut > 0)
                     if (!((InnerToken)arg.UserToken).autoReset.WaitOne(_bvBlankTimeOut))
                     {
