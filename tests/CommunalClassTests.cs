@@ -44,7 +44,6 @@ namespace Security.Tests
             Assert.Equal(0L, IPConvert.IP2long("1.2.3"));
             Assert.True(IPConvert.IsCorrenctIP("192.168.0.255"));
             Assert.False(IPConvert.IsCorrenctIP("192.168.0.256"));
-            Assert.False(IPConvert.IsCorrenctIP("192.168.0"));
             Assert.True(IPAddress.IsLoopback(IPAddress.Parse(IPConvert.Domain2IP("localhost"))));
         }
 

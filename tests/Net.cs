@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -93,6 +95,31 @@ namespace Security.Tests
                 if (reply == null) return false;
                 Assert.Equal(Frame(3, "echo"), reply);
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// Writes a frame of largeLength bytes with two more in the same burst, then a frame whose
+        /// header is split across two writes. Returns the frames as "tid:body", in order.
+        /// </summary>
+        public static string[] SendFramesToReassemble(Socket peer, int largeLength)
+        {
+            string large = new string('L', largeLength);
+            peer.Send(Frame(1, large).Concat(Frame(2, "two")).Concat(Frame(3, "")).ToArray());
+            byte[] split = Frame(4, "four");
+            peer.Send(split, 0, 3, SocketFlags.None);
+            Thread.Sleep(200);
+            peer.Send(split, 3, split.Length - 3, SocketFlags.None);
+            return new[] { "1:" + large, "2:two", "3:", "4:four" };
+        }
+
+        public static void AssertTaken(BlockingCollection<string> got, string[] expected)
+        {
+            foreach (string frame in expected)
+            {
+                string item;
+                Assert.True(got.TryTake(out item, 5000));
+                Assert.Equal(frame, item);
             }
         }
 

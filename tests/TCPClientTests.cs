@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using CommunalClass;
 using DordaTec;
 using Xunit;
@@ -48,19 +47,7 @@ namespace Security.Tests
                 Assert.True(client.conn());
                 using (Socket peer = listener.Accept())
                 {
-                    string large = new string('L', 5000);
-                    peer.Send(Net.Frame(1, large).Concat(Net.Frame(2, "two")).Concat(Net.Frame(3, "")).Concat(Net.Frame(4, "four")).ToArray());
-                    byte[] split = Net.Frame(5, "five");
-                    peer.Send(split, 0, 3, SocketFlags.None);
-                    Thread.Sleep(200);
-                    peer.Send(split, 3, split.Length - 3, SocketFlags.None);
-
-                    foreach (string expected in new[] { "1:" + large, "2:two", "3:", "4:four", "5:five" })
-                    {
-                        string item;
-                        Assert.True(got.TryTake(out item, 5000));
-                        Assert.Equal(expected, item);
-                    }
+                    Net.AssertTaken(got, Net.SendFramesToReassemble(peer, 5000));
                     client.Dispose();
                 }
             }

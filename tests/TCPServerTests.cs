@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
 using CommunalClass;
 using DordaTec;
 using Xunit;
@@ -40,23 +39,9 @@ namespace Security.Tests
             BlockingCollection<string> got = new BlockingCollection<string>();
             server.receiveEvent += (tid, s, peer) => got.Add(tid + ":" + StreamConvert.StreamToString(s, false, true));
             int port = Net.Start(server);
-            string large = new string('L', 20000);
 
             using (Socket peer = Net.Connect(port))
-            {
-                peer.Send(Net.Frame(1, large).Concat(Net.Frame(2, "two")).Concat(Net.Frame(3, "")).ToArray());
-                byte[] split = Net.Frame(4, "four");
-                peer.Send(split, 0, 3, SocketFlags.None);
-                Thread.Sleep(200);
-                peer.Send(split, 3, split.Length - 3, SocketFlags.None);
-
-                foreach (string expected in new[] { "1:" + large, "2:two", "3:", "4:four" })
-                {
-                    string item;
-                    Assert.True(got.TryTake(out item, 5000));
-                    Assert.Equal(expected, item);
-                }
-            }
+                Net.AssertTaken(got, Net.SendFramesToReassemble(peer, 20000));
             server.Dispose();
         }
 
