@@ -28,6 +28,23 @@ namespace Security.Tests
             return Net.WaitFor(() => server.BlackList.StartsWith("127.0.0.1, "));
         }
 
+        /// <summary>
+        /// Two connections in turn, each sending data (or nothing), that the server must close;
+        /// the address is not blacklisted before either.
+        /// </summary>
+        static void TwoClosedConnections(TCPServer server, int port, byte[] data)
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal("No list", server.BlackList);
+                using (Socket peer = Net.Connect(port))
+                {
+                    peer.Send(data);
+                    Assert.Null(Net.Read(peer, 1));
+                }
+            }
+        }
+
         [Fact]
         public void DisabledOnANewInstallLetsEveryAddressIn()
         {
@@ -86,15 +103,7 @@ namespace Security.Tests
         {
             int port;
             TCPServer server = Guarded(out port, errors: 2);
-            for (int i = 0; i < 2; i++)
-            {
-                Assert.Equal("No list", server.BlackList);
-                using (Socket peer = Net.Connect(port))
-                {
-                    peer.Send(Net.Frame(-1001, ""));
-                    Assert.Null(Net.Read(peer, 1));
-                }
-            }
+            TwoClosedConnections(server, port, Net.Frame(-1001, ""));
             Assert.True(Blacklisted(server));
             server.Dispose();
         }
@@ -118,12 +127,7 @@ namespace Security.Tests
                 peer.Close();
             }
 
-            for (int i = 0; i < 2; i++)
-            {
-                Assert.Equal("No list", server.BlackList);
-                using (Socket peer = Net.Connect(port))
-                    Assert.Null(Net.Read(peer, 1));
-            }
+            TwoClosedConnections(server, port, new byte[0]);
             Assert.True(Blacklisted(server));
             server.Dispose();
         }
