@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using CommunalClass;
+using CommunalClass.WebNetClass;
 using DordaTec;
 using Xunit;
 
@@ -163,6 +164,18 @@ namespace Security.Tests
                 DataTable[] tables = (DataTable[])StreamConvert.StreamToObject(StreamConvert.ObjectToStream(new[] { Table("t1"), Table("t2") }, compress), compress);
                 Assert.Equal(new[] { "t1", "t2" }, tables.Select(t => t.TableName));
                 Assert.Equal("one", tables[1].Rows[0]["text"]);
+
+                // The caller's own table is free to join a DataSet afterwards.
+                DataTable own = Table("own");
+                StreamConvert.ObjectToStream(own, compress);
+                new DataSet().Tables.Add(own);
+
+                myStruct.StakeplaceIncrementalUpdate update = new myStruct.StakeplaceIncrementalUpdate();
+                update.AddDic.Add("1", own.Rows[0].ItemArray);
+                update.UpdateDic.Add("2", new myStruct.StakeplaceIncrementalUpdate.ModifyContent { DangerStatus = "high" });
+                update = (myStruct.StakeplaceIncrementalUpdate)StreamConvert.StreamToObject(StreamConvert.ObjectToStream(update, compress), compress);
+                Assert.Equal("one", update.AddDic["1"][1]);
+                Assert.Equal("high", update.UpdateDic["2"].DangerStatus);
             }
         }
 
@@ -187,7 +200,7 @@ namespace Security.Tests
 
             Assert.Equal(data, ((MemoryStream)clsZip.Decompress(zipClass.Compress(new MemoryStream(data)))).ToArray());
 
-            Assert.Null(zipClass.Decompress(new MemoryStream(data)));
+            Assert.ThrowsAny<Exception>(() => zipClass.Decompress(new MemoryStream(data)));
         }
 
         [Fact]
@@ -201,6 +214,10 @@ namespace Security.Tests
                 Assert.Equal(2, read.Length);
                 Assert.Equal(1, read.ReadByte());
             }
+            MemoryStream written = new MemoryStream();
+            written.Write(new byte[] { 4, 5, 6 }, 0, 3);
+            Assert.True(FileProcess.WriteFile(path, written));
+            Assert.Equal(new byte[] { 4, 5, 6 }, File.ReadAllBytes(path));
 
             string version = FileVersionInfo.GetVersionInfo(Path.Combine(Folder, "CommunalClass.dll")).ProductVersion;
             Assert.Contains("CommunalClass.dll|" + version, FileProcess.getFileVersion(Folder).Split('#'));
@@ -287,7 +304,7 @@ namespace Security.Tests
             Assert.Contains("Content-Type: image/png; charset=utf-8\n", head);
             Assert.Contains("Cache-Control: private\n", head);
             Assert.Contains("Connection: Keep-Alive\n", head);
-            Assert.Contains("Content-Length: 3\nCookie: a=1\nIf-None-Match: \"tag\"\n\n", head);
+            Assert.Contains("Content-Length: 3\nSet-Cookie: a=1\nETag: \"tag\"\n\n", head);
             Assert.Equal(new byte[] { 1, 2, 3 }, body);
 
             head = Head(stringCoding.madeResponseData(new byte[] { 1, 2, 3 }, stringCoding.DataFormat.txt, true, false, null, null), out body);

@@ -18,7 +18,7 @@ namespace CommunalClass
             {
                 if (isCompress) s = zipClass.Decompress(s);
                 by = new byte[s.Length];
-                s.Read(by, 0, (int)s.Length);
+                for (int got = 0, n = 1; n > 0 && got < by.Length; got += n) n = s.Read(by, got, by.Length - got);
                 if (DisposeIt)
                 {
                     s.Dispose();
@@ -39,7 +39,7 @@ namespace CommunalClass
                 s.Position = 0;
                 if (isCompress) s = zipClass.Decompress(s);
                 Byte[] byArr = new byte[s.Length];
-                s.Read(byArr, 0, (int)s.Length);
+                for (int got = 0, n = 1; n > 0 && got < byArr.Length; got += n) n = s.Read(byArr, got, byArr.Length - got);
                 res = Encoding.UTF8.GetString(byArr);
                 if (DisposeIt)
                 {
@@ -114,6 +114,9 @@ namespace CommunalClass
             LogsRecord.write("ObjectToStream_ErrData",strErrData);
             }
             return new MemoryStream();
+            }finally{
+            //the caller's tables leave the temp DataSet, so they can join another DataSet later
+            if (dt is DataSet) ((DataSet)dt).Tables.Clear();
             }
             if (compress) stream = zipClass.Compress(stream);
             else stream.Position = 0;
@@ -151,7 +154,7 @@ namespace CommunalClass
         {
             stream.Position = 0;
             byte[] bArr = new byte[stream.Length];
-            stream.Read(bArr, 0, bArr.Length);
+            for (int got = 0, n = 1; n > 0 && got < bArr.Length; got += n) n = stream.Read(bArr, got, bArr.Length - got);
             stream.Position = 0;
             return bArr;
         }

@@ -158,7 +158,7 @@ namespace CommunalClass
             if (contentType == ContentType.json)
             {
                 head.AppendLine("Expires: 0"); //設定為O，表示沒有cache
-                head.AppendLine("Progma: no-cache");
+                head.AppendLine("Pragma: no-cache");
                 head.AppendLine("cache-control: no-cache,must-revalidate");
             }
             else
@@ -318,7 +318,7 @@ namespace CommunalClass
             if (contentType == ContentType.json)
             {
                 head.AppendLine("Expires: 0"); //設定為O，表示沒有cache
-                head.AppendLine("Progma: no-cache");
+                head.AppendLine("Pragma: no-cache");
                 head.AppendLine("cache-control: no-cache,must-revalidate");
             }
             else
@@ -330,8 +330,8 @@ namespace CommunalClass
             if (KeepAlive) head.AppendLine("Connection: Keep-Alive");
             else head.AppendLine("Connection: Close");
             head.AppendLine("Content-Length: " + ContentLength);
-            if (!string.IsNullOrEmpty(Cookies)) head.AppendLine("Cookie: " + Cookies);
-            if (!string.IsNullOrEmpty(IF_NONE_MATCH)) head.AppendLine("If-None-Match: " + IF_NONE_MATCH);
+            if (!string.IsNullOrEmpty(Cookies)) head.AppendLine("Set-Cookie: " + Cookies);
+            if (!string.IsNullOrEmpty(IF_NONE_MATCH)) head.AppendLine("ETag: " + IF_NONE_MATCH);
             head.AppendLine();
 
             byte[] headerBytes = Encoding.UTF8.GetBytes(head.ToString());

@@ -12,9 +12,11 @@ namespace CommunalClass
                 FilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FilePath), System.IO.Path.GetFileName(FilePath).ToLower().Replace(".txt", DateTime.Now.ToString("yyyyMMdd") + ".txt"));
             try
             {
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(FilePath, true, System.Text.Encoding.UTF8); //檔案存在顯示附加寫入
-                sw.Write(editContent);
-                sw.Close();
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(FilePath, true, System.Text.Encoding.UTF8)) //檔案存在顯示附加寫入
+                {
+                    sw.Write(editContent);
+                    sw.Close();
+                }
             }
             catch { }
         }

@@ -35,7 +35,7 @@ namespace CommunalClass
             catch (Exception ex)
             {
                 LogsRecord.write("zipClass", ex.ToString());
-                return null;
+                throw;
             }
         }
 
@@ -50,7 +50,7 @@ namespace CommunalClass
             {
                 sourceStream.Position = 0;
                 byte[] bytes = new byte[sourceStream.Length];
-                sourceStream.Read(bytes, 0, bytes.Length);
+                for (int got = 0, n = 1; n > 0 && got < bytes.Length; got += n) n = sourceStream.Read(bytes, got, bytes.Length - got);
                 sourceStream.Close(); sourceStream.Dispose();
 
                 MemoryStream msStream = new MemoryStream();
@@ -67,7 +67,7 @@ namespace CommunalClass
             catch (Exception ex)
             {
                 LogsRecord.write("zipClass", ex.ToString());
-                return null;
+                throw;
             }
         }
     }

@@ -81,12 +81,13 @@ namespace CommunalClass.WebNetClass
             /// </summary>
             public List<string> DeleteDic = new List<string>();
             /// <summary>
-            /// dataID,完整一筆資訊Row物件。
+            /// dataID,完整一筆資訊Row的欄位值(ItemArray)。
             /// </summary>
-            public Dictionary<string, DataRow> AddDic = new Dictionary<string, DataRow>();
+            public Dictionary<string, object[]> AddDic = new Dictionary<string, object[]>();
             /// <summary>
             /// 三個risk初始化選項
             /// </summary>
+            [Serializable]
             public class ModifyContent
             {
                 public string DangerStatus { get; set; }
