@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using DordaTec;
 using Xunit;
 
@@ -155,14 +157,20 @@ namespace Security.Tests
         {
             TCPServer server = Net.NewServer();
             server.EnabledFirewall = true;
-            server.setBlackList("10.1.1.1", true);
-            server.setWhiteList("10.2.2.2", true);
+            // Both lists are changed, listed and saved from several threads at once.
+            Parallel.For(0, 100, i =>
+            {
+                server.setBlackList("10.1.1." + i, true);
+                server.setWhiteList("10.2.2." + i, true);
+                Assert.Contains("10.1.1." + i + ", ", server.BlackList);
+                Assert.Contains("10.2.2." + i + ", ", server.WhiteList);
+            });
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetSecure.osc")));
 
             TCPServer again = new TCPServer();
             Assert.True(again.EnabledFirewall);
-            Assert.StartsWith("10.1.1.1, ", again.BlackList);
-            Assert.StartsWith("10.2.2.2, ", again.WhiteList);
+            Assert.Equal(100, again.BlackList.Split('\n').Count(line => line.StartsWith("10.1.1.")));
+            Assert.Equal(100, again.WhiteList.Split('\n').Count(line => line.StartsWith("10.2.2.")));
         }
     }
 }

@@ -22,11 +22,11 @@ namespace Security.Tests
         /// Starts the server behind its expiry check: a listening socket of the test's own on
         /// 127.0.0.1, handed in by reflection, then init() and StartAccept(). Returns the port.
         /// </summary>
-        public static int Start(TCPServer server)
+        public static int Start(TCPServer server, int capacity = 10)
         {
             Socket listener = Listener();
             typeof(TCPServer).GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, listener);
-            server.capacity = 10;
+            server.capacity = capacity;
             server.init();
             server.StartAccept();
             return ((IPEndPoint)listener.LocalEndPoint).Port;

@@ -166,6 +166,9 @@ namespace DordaTec
                 return;
             }
             int p;
+            // The block is added after the counter's lock is left, because saving takes every
+            // list's lock.
+            string reason = null;
 
             switch (type)
             {
@@ -180,7 +183,7 @@ namespace DordaTec
                             p = config.ErrorRequestRecords[ip2] + 1;
                             if (p >= config.bvErrorRequestTimes)
                             {
-                                addBlackList(ip2, "Error requests too many times.");
+                                reason = "Error requests too many times.";
                             }
                             else
                             {
@@ -199,7 +202,7 @@ namespace DordaTec
                             p = config.BlankConnectionRecords[ip2] + 1;
                             if (p >= config.bvBlankConnections)
                             {
-                                addBlackList(ip2, "Too many blank connections.");
+                                reason = "Too many blank connections.";
                             }
                             else
                             {
@@ -220,7 +223,7 @@ namespace DordaTec
                             p = config.RequestRecords[ip] + 1;
                             if (p >= config.bvRequestMaxTimes)
                             {
-                                addBlackList(ip2, "Requests is too frequently.");
+                                reason = "Requests is too frequently.";
                             }
                             else
                             {
@@ -232,6 +235,7 @@ namespace DordaTec
                     }
                     break;
             }
+            if (reason != null) addBlackList(ip2, reason);
         }
 
         /// <summary>
@@ -258,14 +262,23 @@ namespace DordaTec
             }
 
             // The allow list is checked first, so an address on both lists is let in.
-            if (config.WhiteList.ContainsKey(ip2)) return true;
-            if (config.Blacklist.ContainsKey(ip2)) return false;
+            lock (config.WhiteList)
+                if (config.WhiteList.ContainsKey(ip2)) return true;
+            lock (config.Blacklist)
+                if (config.Blacklist.ContainsKey(ip2)) return false;
             return true;
         }
 
         internal void saveConfig()
         {
-            CommunalClass.ObjectSaveClass.save(config, dtcName);
+            // Every list and counter is locked, always in this order, while it is serialised, and
+            // no caller holds one of these locks when it saves.
+            lock (config.Blacklist)
+            lock (config.WhiteList)
+            lock (config.ErrorRequestRecords)
+            lock (config.BlankConnectionRecords)
+            lock (config.RequestRecords)
+                CommunalClass.ObjectSaveClass.save(config, dtcName);
         }
 
         internal string getBlackList
@@ -277,12 +290,13 @@ namespace DordaTec
                 if (config.Blacklist.Count == 0) return "No list";
 
                 StringBuilder sb = new StringBuilder();
-                foreach (string key in config.Blacklist.Keys)
-                {
-                    // Each line is "address, time" with the time the address was added, in the
-                    // server's local format.
-                    sb.AppendLine(key + ", " + config.Blacklist[key].ToString());
-                }
+                lock (config.Blacklist)
+                    foreach (string key in config.Blacklist.Keys)
+                    {
+                        // Each line is "address, time" with the time the address was added, in the
+                        // server's local format.
+                        sb.AppendLine(key + ", " + config.Blacklist[key].ToString());
+                    }
 
                 string s = sb.ToString();
                 sb = null;
@@ -297,10 +311,11 @@ namespace DordaTec
                 if (config.WhiteList.Count == 0) return "No list";
 
                 StringBuilder sb = new StringBuilder();
-                foreach (string key in config.WhiteList.Keys)
-                {
-                    sb.AppendLine(key + ", " + config.WhiteList[key].ToString());
-                }
+                lock (config.WhiteList)
+                    foreach (string key in config.WhiteList.Keys)
+                    {
+                        sb.AppendLine(key + ", " + config.WhiteList[key].ToString());
+                    }
 
                 string s = sb.ToString();
                 sb = null;
@@ -327,8 +342,7 @@ namespace DordaTec
                 config.Blacklist.Add(ip, DateTime.Now);
                 CommunalClass.LogsRecord.write("Blacklist", ip + reason);
             }
-            // Saving happens outside the lock so other threads checking the blacklist are not held
-            // up by the disk write.
+            // Saving happens outside this lock, since saveConfig takes every list's lock itself.
             saveConfig();
         }
 

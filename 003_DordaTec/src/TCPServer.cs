@@ -8,6 +8,7 @@ using System.Threading;
 using CommunalClass;
 using System.Collections;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace DordaTec
 {
@@ -272,7 +273,8 @@ namespace DordaTec
                 ReceiveArgs.Push(arg);
             }
             addArgsToSendPool();
-            if (_limitConnCount > 0)
+            //接收池用完时会再次init，已有连接仍占着许可，不能换成新的信号量
+            if (_limitConnCount > 0 && semaphore == null)
                 semaphore = new Semaphore(_limitConnCount, _limitConnCount);
         }
         /// <summary>
@@ -318,6 +320,8 @@ namespace DordaTec
                         e.AcceptSocket.Dispose();
                     }
                     catch { }
+                    if (_limitConnCount > 0)
+                        semaphore.Release();
                     StartAccept();
                     return;
                 }
@@ -326,9 +330,13 @@ namespace DordaTec
                 {
                     whiteListClientIP = whiteListClientIPandPort.Split(':')[0];
 
-                    if (_limitIP.IndexOf(whiteListClientIP) == -1)
+                    //整个地址相符才允许，"10.0.0.1" 不匹配 "10.0.0.12"
+                    if (!Regex.IsMatch(_limitIP, "(?<![0-9.])" + Regex.Escape(whiteListClientIP) + "(?![0-9.])"))
                     {
                         msg("Rejected connection: " + whiteListClientIP + " (Allow: " + _limitIP + ")");
+                        e.AcceptSocket.Close();
+                        if (_limitConnCount > 0)
+                            semaphore.Release();
                         StartAccept();
                         return;
                     }
@@ -342,6 +350,8 @@ namespace DordaTec
                         e.AcceptSocket.Dispose();
                     }
                     catch { }
+                    if (_limitConnCount > 0)
+                        semaphore.Release();
                     StartAccept();
                     return;
                 }
@@ -362,6 +372,9 @@ namespace DordaTec
 
             ((InnerToken)arg.UserToken).socket = s;
             ((InnerToken)arg.UserToken).autoReset = new AutoResetEvent(false);
+            //上一个客户端可能在收一半时断开，新连接从头开始收
+            ((InnerToken)arg.UserToken).state = 0;
+            nowConnections = Interlocked.Increment(ref _nowConnections);
             bool willRaiseEvent = false;
             try
             {
@@ -376,7 +389,6 @@ namespace DordaTec
                 {
                     ReceiveArgs_Completed(null, arg);
                 }
-                nowConnections = Interlocked.Increment(ref _nowConnections);
                 if (_connedEvent != null) _connedEvent(s);
                 msg("Client " + whiteListClientIPandPort + " connected.");
             }
@@ -683,9 +695,15 @@ namespace DordaTec
         private void addReceiveEvent(int tid, Stream data, Socket s)
         {
             data.Position = 0;
-            if (_receiveEvent != null) _receiveEvent(tid, data, s);
-            if (_receiveAsync)
-                revLock.Release(1);
+            try
+            {
+                if (_receiveEvent != null) _receiveEvent(tid, data, s);
+            }
+            finally
+            {
+                if (_receiveAsync)
+                    revLock.Release(1);
+            }
         }
 
         /// <summary>
@@ -724,7 +742,7 @@ namespace DordaTec
             BitConverter.GetBytes((int)len).CopyTo(buffer, 4);
 
             stream.Position = 0;
-            stream.Read(buffer, 8, (int)len);
+            for (int got = 0, n = 1; n > 0 && got < len; got += n) n = stream.Read(buffer, 8 + got, len - got);
             if (disposeIt)
             {
                 stream.Dispose();
@@ -803,6 +821,9 @@ namespace DordaTec
                 s.Close();
             }
             catch { }
+            nowConnections = Interlocked.Decrement(ref _nowConnections);
+            if (_limitConnCount > 0)
+                semaphore.Release();
             try
             {
                 ReceiveArgs.Push(e);

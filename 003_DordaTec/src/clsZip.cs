@@ -17,7 +17,7 @@ namespace DordaTec
                 sourceStream.Seek(0, SeekOrigin.Begin);
                 byte[] bt = new byte[sourceStream.Length];
                 sourceStream.Position = 0;
-                sourceStream.Read(bt, 0, bt.Length);
+                for (int got = 0, n = 1; n > 0 && got < bt.Length; got += n) n = sourceStream.Read(bt, got, bt.Length - got);
 
                 MemoryStream memerySr = new MemoryStream();
                 memerySr.Write(bt, 0, bt.Length);
