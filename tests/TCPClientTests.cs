@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using CommunalClass;
 using DordaTec;
 using Xunit;
@@ -48,8 +49,60 @@ namespace Security.Tests
                 using (Socket peer = listener.Accept())
                 {
                     Net.AssertTaken(got, Net.SendFramesToReassemble(peer, 5000));
+
+                    // A header over three receives.
+                    byte[] frame = Net.Frame(5, "five");
+                    peer.Send(frame, 0, 3, SocketFlags.None);
+                    Thread.Sleep(200);
+                    peer.Send(frame, 3, 2, SocketFlags.None);
+                    Thread.Sleep(200);
+                    peer.Send(frame, 5, frame.Length - 5, SocketFlags.None);
+                    Net.AssertTaken(got, new[] { "5:five" });
                     client.Dispose();
                 }
+            }
+        }
+
+        [Fact]
+        public void AfterALinkDroppedMidFrameTheClientReconnectsAndReadsWholeFrames()
+        {
+            using (Socket listener = Net.Listener())
+            {
+                TCPClient client = new TCPClient("127.0.0.1", ((IPEndPoint)listener.LocalEndPoint).Port, 1024);
+                client.ReceiveAsync = false;
+                BlockingCollection<string> got = new BlockingCollection<string>();
+                client.onReceived += (tid, s) => got.Add(tid + ":" + StreamConvert.StreamToString(s, false, true));
+                Assert.True(client.conn());
+                using (Socket peer = listener.Accept())
+                    peer.Send(Net.Frame(1, "cut short"), 0, 12, SocketFlags.None);
+
+                Assert.True(listener.Poll(10000000, SelectMode.SelectRead));
+                using (Socket peer = listener.Accept())
+                {
+                    peer.Send(Net.Frame(2, "whole"));
+                    Net.AssertTaken(got, new[] { "2:whole" });
+                    client.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void DisconnectingInTheReceiveHandlerEndsReceiving()
+        {
+            using (Socket listener = Net.Listener())
+            {
+                TCPClient client = new TCPClient("127.0.0.1", ((IPEndPoint)listener.LocalEndPoint).Port, 1024);
+                client.ReceiveAsync = false;
+                BlockingCollection<int> got = new BlockingCollection<int>();
+                client.onReceived += (tid, s) => { got.Add(tid); client.disconnect(); };
+                Assert.True(client.conn());
+                using (Socket peer = listener.Accept())
+                {
+                    peer.Send(Net.Frame(1, "bye"));
+                    Assert.Null(Net.Read(peer, 1));
+                }
+                Assert.Equal(new[] { 1 }, got.ToArray());
+                client.Dispose();
             }
         }
 
@@ -86,7 +139,27 @@ namespace Security.Tests
             int port;
             using (Socket probe = Net.Listener()) port = ((IPEndPoint)probe.LocalEndPoint).Port;
             TCPClient client = new TCPClient("127.0.0.1", port, 1024);
+            client.ReceiveAsync = false;
+            BlockingCollection<int> got = new BlockingCollection<int>();
+            client.onReceived += (tid, s) => got.Add(tid);
             Assert.False(client.conn());
+
+            // Asked again while the first attempt's retry still waits its 4 seconds, the client
+            // keeps the one new link.
+            using (Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                listener.Bind(new IPEndPoint(IPAddress.Loopback, port));
+                listener.Listen(10);
+                Assert.True(client.conn());
+                using (Socket peer = listener.Accept())
+                {
+                    Assert.False(listener.Poll(2000000, SelectMode.SelectRead));
+                    peer.Send(Net.Frame(6, "kept"));
+                    int item;
+                    Assert.True(got.TryTake(out item, 5000));
+                    Assert.Equal(6, item);
+                }
+            }
             client.disconnect();
             Assert.False(client.connected);
         }

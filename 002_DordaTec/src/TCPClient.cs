@@ -97,6 +97,13 @@ namespace DordaTec
                 listenSocket.Close();
                 listenSocket = null;
             }
+
+            // The keep-alive timer is made again at the next successful connect.
+            if (heartbetTime != null)
+            {
+                heartbetTime.Dispose();
+                heartbetTime = null;
+            }
         }
 
         /// <summary>
@@ -294,6 +301,9 @@ namespace DordaTec
                     ((AutoResetEvent)e.UserToken).Set();
 
                     //从指定Socket句柄中获取数据，调用此方法后将触发receiveArgs_Completed回调
+                    // A link that dropped in the middle of a frame leaves its state behind, so the
+                    // new connection starts with a new frame.
+                    ((ReceiveToken)receiveArgs.UserToken).state = ReceiveToken.StateReceiveBegin;
                     try{
                     if (!listenSocket.ReceiveAsync(receiveArgs)) Receive_Completed(receiveArgs);
                     }
@@ -317,13 +327,13 @@ namespace DordaTec
                 }
 
                 // Retry path: every 4 seconds a fresh socket attempts the connect again with the
-                // same args, as long as isRun stays true.
+                // same args, as long as isRun stays true and no later conn() has replaced the args.
                 erl:
 
 				
                 System.Threading.Thread.Sleep(4000);
                 
-				if(isRun==true){
+				if(isRun==true && e==acceptEventArg){
 					this.msg("Failed to connect to the out server(" + _serverip + ":" + _port + "). Will reconnect.");
 					try{
 						listenSocket.Dispose();
@@ -400,8 +410,9 @@ namespace DordaTec
         private void SendEventArgs_Completed(object sender, SocketAsyncEventArgs e)
         {
             // After disconnect the args are still returned so they can be disposed later by
-            // ClearSendPool.
-            if (isRun == false) { sendPool.Push(e); return; }
+            // ClearSendPool. After Dispose there is no pool, and the args are left to the collector.
+            SocketAsyncEventArgsPool pool = sendPool;
+            if (isRun == false) { if (pool != null) pool.Push(e); return; }
 
             if (e.LastOperation != SocketAsyncOperation.Send) { sendPool.Push(e); this.msg("Unknown operation: " + e.LastOperation.ToString() + "|" + e.SocketError.ToString()); LogsRecord.write("ErrorOperation", "Unknown operation: " + e.LastOperation.ToString() + "|" + e.SocketError.ToString()); return; }
             
@@ -418,9 +429,10 @@ namespace DordaTec
                 {
                     this.msg("Reconnect to the server.");
                     System.Threading.Thread.Sleep(1000);
-                    // A failed send is treated as a lost link and triggers a reconnect. The args
-                    // are still returned to the pool afterwards.
-                    conn();
+                    // A failed send is treated as a lost link and triggers a reconnect, unless the
+                    // link it was sent on has been replaced already. The args are still returned to
+                    // the pool afterwards.
+                    if (e.UserToken == listenSocket) conn();
                 }
             }
             else
@@ -528,11 +540,12 @@ namespace DordaTec
 
             BitConverter.GetBytes(tid).CopyTo(e.Buffer, 0);
             BitConverter.GetBytes((int)s.Length).CopyTo(e.Buffer, 4);
-            s.Read(e.Buffer, 8, (int)s.Length);
+            for (int got = 0, n = 1; n > 0 && got < s.Length; got += n) n = s.Read(e.Buffer, 8 + got, (int)s.Length - got);
 
             // Only the header plus body is sent, even when the buffer is larger. Example: a
             // 20-byte stream sends 28 bytes.
             e.SetBuffer(0, (int)s.Length + 8);
+            e.UserToken = listenSocket;
             try
             {
                 // A synchronous completion raises no Completed event, so it is processed inline
@@ -585,7 +598,15 @@ namespace DordaTec
                 case ReceiveToken.StateReceiveHead:
                     {
                         int lefthLen = ((int)token.headLeftLen);
-                        
+                        // Still not the whole header: these bytes are kept too and the rest is
+                        // awaited, so a header may arrive over any number of receives.
+                        if (length < lefthLen)
+                        {
+                            for (int i = 0; i < length; i++) token.head[(8 - lefthLen) + i] = e.Buffer[e.Offset + i];
+                            token.headLeftLen = (short)(lefthLen - length);
+                            break;
+                        }
+
                         // Skip past the header bytes just consumed; the rest of this buffer is
                         // frame body. Example: 3 header bytes came before, so headLeftLen is 5 and
                         // the body starts 5 bytes in.
@@ -724,8 +745,8 @@ namespace DordaTec
             }
 
             // ReceiveAsync returns false when it finishes synchronously. In that case no Completed
-            // event fires, so the result is handled here by recursion. An exception also leaves
-            // rZero false.
+            // event fires, so the result is handled here by recursion. An exception means the
+            // socket was closed or replaced, so this receive loop ends.
             bool rZero = false;
             try
             {
@@ -733,6 +754,7 @@ namespace DordaTec
             }
             catch
             {
+                return;
             }
             if (rZero == false) Receive_Completed(e);
         }
