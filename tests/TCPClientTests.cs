@@ -37,7 +37,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void LargeBurstAndSplitFramesArriveWholeAndInOrder()
+        public void LargeBurstAndSplitFramesArriveWholeAndInOrderAcrossAReconnect()
         {
             using (Socket listener = Net.Listener())
             {
@@ -58,31 +58,18 @@ namespace Security.Tests
                     Thread.Sleep(200);
                     peer.Send(frame, 5, frame.Length - 5, SocketFlags.None);
                     Net.AssertTaken(got, new[] { "5:five" });
-                    client.Dispose();
-                }
-            }
-        }
 
-        [Fact]
-        public void AfterALinkDroppedMidFrameTheClientReconnectsAndReadsWholeFrames()
-        {
-            using (Socket listener = Net.Listener())
-            {
-                TCPClient client = new TCPClient("127.0.0.1", ((IPEndPoint)listener.LocalEndPoint).Port, 1024);
-                client.ReceiveAsync = false;
-                BlockingCollection<string> got = new BlockingCollection<string>();
-                client.onReceived += (tid, s) => got.Add(tid + ":" + StreamConvert.StreamToString(s, false, true));
-                Assert.True(client.conn());
-                using (Socket peer = listener.Accept())
+                    // The link drops in the middle of a frame.
                     peer.Send(Net.Frame(1, "cut short"), 0, 12, SocketFlags.None);
-
+                }
+                // The client reconnects and reads the new link's frames from their start.
                 Assert.True(listener.Poll(10000000, SelectMode.SelectRead));
                 using (Socket peer = listener.Accept())
                 {
                     peer.Send(Net.Frame(2, "whole"));
                     Net.AssertTaken(got, new[] { "2:whole" });
-                    client.Dispose();
                 }
+                client.Dispose();
             }
         }
 
