@@ -16,11 +16,8 @@ namespace CommunalClass
 
                 using (FileStream fs = new FileStream(path, FileMode.CreateNew))
                 {
-                    // The whole stream is written from its start; Read may return fewer bytes
-                    // than asked, so it is called until the buffer is full.
-                    Byte[] b = new Byte[stream.Length];
-                    stream.Position = 0;
-                    for (int got = 0, n = 1; n > 0 && got < b.Length; got += n) n = stream.Read(b, got, b.Length - got);
+                    // The whole stream is written from its start.
+                    Byte[] b = StreamConvert.StreamToBytes(stream);
                     fs.Write(b, 0, b.Length);
                     fs.Flush();
                     // The caller's stream is disposed here only on success. If an earlier step

@@ -48,9 +48,7 @@ namespace CommunalClass
         {
             try
             {
-                sourceStream.Position = 0;
-                byte[] bytes = new byte[sourceStream.Length];
-                for (int got = 0, n = 1; n > 0 && got < bytes.Length; got += n) n = sourceStream.Read(bytes, got, bytes.Length - got);
+                byte[] bytes = StreamConvert.StreamToBytes(sourceStream);
                 sourceStream.Close(); sourceStream.Dispose();
 
                 MemoryStream msStream = new MemoryStream();
