@@ -169,6 +169,12 @@ namespace Security.Tests
                 DataTable own = Table("own");
                 StreamConvert.ObjectToStream(own, compress);
                 new DataSet().Tables.Add(own);
+                // A caller's own DataSet keeps its tables.
+                DataSet set = new DataSet();
+                set.Tables.Add(Table("s1"));
+                set.Tables.Add(Table("s2"));
+                StreamConvert.ObjectToStream(set, compress);
+                Assert.Equal(2, set.Tables.Count);
 
                 myStruct.StakeplaceIncrementalUpdate update = new myStruct.StakeplaceIncrementalUpdate();
                 update.AddDic.Add("1", own.Rows[0].ItemArray);

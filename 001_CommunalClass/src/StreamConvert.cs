@@ -115,8 +115,8 @@ namespace CommunalClass
             }
             return new MemoryStream();
             }finally{
-            //the caller's tables leave the temp DataSet, so they can join another DataSet later
-            if (dt is DataSet) ((DataSet)dt).Tables.Clear();
+            //only the temp DataSet gives the caller's tables back, so they can join another DataSet later; a caller's own DataSet keeps its tables
+            if (dt != obj) ((DataSet)dt).Tables.Clear();
             }
             if (compress) stream = zipClass.Compress(stream);
             else stream.Position = 0;
