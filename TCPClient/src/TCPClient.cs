@@ -56,7 +56,7 @@ namespace DordaTec
     /// </summary>
     public sealed class TCPClient : MessageProc, IDisposable
     {
-        System.Net.Sockets.Socket listenSocket;
+        System.Net.Sockets.Socket clientSocket;
         SocketAsyncEventArgs acceptEventArg;
         EndPoint remotEP;
 
@@ -92,17 +92,17 @@ namespace DordaTec
                 acceptEventArg = null;
             }
 
-            if (listenSocket != null)
+            if (clientSocket != null)
             {
-                listenSocket.Close();
-                listenSocket = null;
+                clientSocket.Close();
+                clientSocket = null;
             }
 
             // The keep-alive timer is made again at the next successful connect.
-            if (heartbetTime != null)
+            if (heartbeatTimer != null)
             {
-                heartbetTime.Dispose();
-                heartbetTime = null;
+                heartbeatTimer.Dispose();
+                heartbeatTimer = null;
             }
         }
 
@@ -113,8 +113,8 @@ namespace DordaTec
         {
             get
             {
-                if (listenSocket == null) return false;
-                return listenSocket.Connected;
+                if (clientSocket == null) return false;
+                return clientSocket.Connected;
             }
         }
         #endregion
@@ -255,14 +255,14 @@ namespace DordaTec
         {
 			// An existing socket is closed first. The short pause gives its pending callbacks time
 			// to see isRun as false.
-			if(listenSocket!=null){
+			if(clientSocket!=null){
 				disconnect();
 				System.Threading.Thread.Sleep(500);
 			}
 			
             AutoResetEvent waitconnect = new AutoResetEvent(false);
             //实例化待链接客户端socket对象
-            listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             //初始化异步链接事件参数对象
             acceptEventArg = new SocketAsyncEventArgs();
             //链接服务端时间按参数对象，完成链接时触发onConnected回调
@@ -271,7 +271,7 @@ namespace DordaTec
             acceptEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(acceptEventArg_Completed);
 
 			//链接服务端
-            if (!listenSocket.ConnectAsync(acceptEventArg)) acceptEventArg_Completed(null, acceptEventArg);
+            if (!clientSocket.ConnectAsync(acceptEventArg)) acceptEventArg_Completed(null, acceptEventArg);
             
 			isRun = true;
 
@@ -282,13 +282,13 @@ namespace DordaTec
 			}else{//链接失败
 				this.msg("Connect to server failed, connection is timeout.("+_serverip+":"+_port+")");
 				try{
-					listenSocket.Close();
+					clientSocket.Close();
 				}catch{}
 				return false;
 			}
         }
 
-        Timer heartbetTime = null;
+        Timer heartbeatTimer = null;
 
         private void acceptEventArg_Completed(object sender, SocketAsyncEventArgs e)
         {
@@ -305,7 +305,7 @@ namespace DordaTec
                     // new connection starts with a new frame.
                     ((ReceiveToken)receiveArgs.UserToken).state = ReceiveToken.StateReceiveBegin;
                     try{
-                    if (!listenSocket.ReceiveAsync(receiveArgs)) Receive_Completed(receiveArgs);
+                    if (!clientSocket.ReceiveAsync(receiveArgs)) Receive_Completed(receiveArgs);
                     }
                     catch(Exception ex)
                     {
@@ -314,11 +314,11 @@ namespace DordaTec
                         goto erl;
                     
                     }
-                    if (heartbetTime == null)
+                    if (heartbeatTimer == null)
                     {
-                        // Runs every 10 seconds. heartbet_call sends only after 30 idle seconds,
+                        // Runs every 10 seconds. heartbeat_call sends only after 30 idle seconds,
                         // so a keep-alive goes out 30 to 40 seconds after the last receive.
-                        heartbetTime = new Timer(new TimerCallback(heartbet_call), null, 10000, 10000);
+                        heartbeatTimer = new Timer(new TimerCallback(heartbeat_call), null, 10000, 10000);
                     }
                     // The connect args are used only once; receiving goes on through receiveArgs.
                     e.Completed -= new EventHandler<SocketAsyncEventArgs>(acceptEventArg_Completed);
@@ -336,12 +336,12 @@ namespace DordaTec
 				if(isRun==true && e==acceptEventArg){
 					this.msg("Failed to connect to the out server(" + _serverip + ":" + _port + "). Will reconnect.");
 					try{
-						listenSocket.Dispose();
+						clientSocket.Dispose();
 					}catch{}
-					listenSocket = null;
-					listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+					clientSocket = null;
+					clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-					if (!listenSocket.ConnectAsync(e)) acceptEventArg_Completed(sender, e);
+					if (!clientSocket.ConnectAsync(e)) acceptEventArg_Completed(sender, e);
                 }
             }
             else
@@ -354,13 +354,13 @@ namespace DordaTec
         {
             // onConnected runs on its own thread, so slow handlers do not hold up the connect
             // callback.
-            System.Threading.Thread thread = new Thread(AddOnConnectedEvent);
+            System.Threading.Thread thread = new Thread(RaiseOnConnectedEvent);
             thread.Start();
         }
 
-        private void AddOnConnectedEvent()
+        private void RaiseOnConnectedEvent()
         {
-            if (onConnected != null) onConnected(listenSocket, index);
+            if (onConnected != null) onConnected(clientSocket, index);
         }
         #endregion
 
@@ -432,7 +432,7 @@ namespace DordaTec
                     // A failed send is treated as a lost link and triggers a reconnect, unless the
                     // link it was sent on has been replaced already. The args are still returned to
                     // the pool afterwards.
-                    if (e.UserToken == listenSocket) conn();
+                    if (e.UserToken == clientSocket) conn();
                 }
             }
             else
@@ -444,7 +444,7 @@ namespace DordaTec
         }
         #endregion
 
-        #region receive2
+        #region receive args
         int bufferSize { get; set; }
         SocketAsyncEventArgs receiveArgs;
 
@@ -488,12 +488,12 @@ namespace DordaTec
         {
             if (_SendAsync == true)
             {
-                sendDelegate1 s1 = new sendDelegate1(this.sendBackData1);
+                sendDisposeDelegate s1 = new sendDisposeDelegate(this.sendBackData);
                 s1.BeginInvoke(s, tid, DisposeIt, null, null);
             }
             else
             {
-                sendBackData1(s, tid, DisposeIt);
+                sendBackData(s, tid, DisposeIt);
             }
         }
 
@@ -507,15 +507,15 @@ namespace DordaTec
         AutoResetEvent sendLock = new AutoResetEvent(true);
 
         delegate void sendDelegate(Stream s, int tid);
-        delegate void sendDelegate1(Stream s, int tid, bool disposeIt);
+        delegate void sendDisposeDelegate(Stream s, int tid, bool disposeIt);
 
         void sendBackData(Stream s, int tid)
         {
-            sendBackData1(s, tid, true);
+            sendBackData(s, tid, true);
         }
 
 
-        void sendBackData1(Stream s, int tid, bool DisposeIt)
+        void sendBackData(Stream s, int tid, bool DisposeIt)
         {
             // Serialises senders so frames are not interleaved. The one-second timeout lets a
             // sender go ahead even if the lock is not released.
@@ -524,7 +524,7 @@ namespace DordaTec
             if (s == null || s.CanRead == false) { this.msg("Send failed, stream is null. (tid: " + tid.ToString() + ")"); sendLock.Set(); return; }
 
 
-            if (Debug) this.msg("Start send data(" + listenSocket.RemoteEndPoint.ToString() + "), tid: " + tid.ToString() + "; len: " + s.Length.ToString());
+            if (Debug) this.msg("Start send data(" + clientSocket.RemoteEndPoint.ToString() + "), tid: " + tid.ToString() + "; len: " + s.Length.ToString());
 
             s.Position = 0;
 
@@ -545,12 +545,12 @@ namespace DordaTec
             // Only the header plus body is sent, even when the buffer is larger. Example: a
             // 20-byte stream sends 28 bytes.
             e.SetBuffer(0, (int)s.Length + 8);
-            e.UserToken = listenSocket;
+            e.UserToken = clientSocket;
             try
             {
                 // A synchronous completion raises no Completed event, so it is processed inline
                 // and the args go back to the pool there.
-                if (!listenSocket.SendAsync(e)) processSendPublic(e);
+                if (!clientSocket.SendAsync(e)) processSendPublic(e);
             }
             catch (Exception se)
             {
@@ -597,32 +597,32 @@ namespace DordaTec
             {
                 case ReceiveToken.StateReceiveHead:
                     {
-                        int lefthLen = ((int)token.headLeftLen);
+                        int headLeftLen = token.headLeftLen;
                         // Still not the whole header: these bytes are kept too and the rest is
                         // awaited, so a header may arrive over any number of receives.
-                        if (length < lefthLen)
+                        if (length < headLeftLen)
                         {
-                            for (int i = 0; i < length; i++) token.head[(8 - lefthLen) + i] = e.Buffer[e.Offset + i];
-                            token.headLeftLen = (short)(lefthLen - length);
+                            for (int i = 0; i < length; i++) token.head[(8 - headLeftLen) + i] = e.Buffer[e.Offset + i];
+                            token.headLeftLen = (short)(headLeftLen - length);
                             break;
                         }
 
                         // Skip past the header bytes just consumed; the rest of this buffer is
                         // frame body. Example: 3 header bytes came before, so headLeftLen is 5 and
                         // the body starts 5 bytes in.
-                        thisDataOffset += lefthLen;
-                        length -= lefthLen;
-                        for (short i = 0; i < ((int)lefthLen);i++ )
+                        thisDataOffset += headLeftLen;
+                        length -= headLeftLen;
+                        for (short i = 0; i < headLeftLen;i++ )
                         {
                             // The header arrived split across receives: the first 8-headLeftLen
                             // bytes were saved earlier, so the missing bytes are copied to the
                             // tail of head from the start of this buffer.
-                            token.head[(8-lefthLen)+i] = e.Buffer[e.Offset + i];
+                            token.head[(8-headLeftLen)+i] = e.Buffer[e.Offset + i];
                         }
                         
 
                         token.state = ReceiveToken.StateReceiveData;
-                        token.tid = BitConverter.ToInt32(new byte[] { token.head[0], token.head[1], token.head[2], token.head[3] }, 0);
+                        token.tid = BitConverter.ToInt32(token.head, 0);
                         token.leftLen = BitConverter.ToInt32(token.head, 4);
 
                         if (Debug) this.msg("Starting process data, Tid: " + token.tid.ToString() + "; len: " + token.leftLen.ToString());
@@ -654,8 +654,8 @@ namespace DordaTec
                             token.state = ReceiveToken.StateReceiveHead;
                             break;
                         }
-                        token.tid = BitConverter.ToInt32(new byte[] { e.Buffer[thisDataOffset], e.Buffer[thisDataOffset + 1], e.Buffer[thisDataOffset + 2], e.Buffer[thisDataOffset + 3] }, 0);
-                        token.leftLen = BitConverter.ToInt32(new byte[] { e.Buffer[thisDataOffset + 4], e.Buffer[thisDataOffset + 5], e.Buffer[thisDataOffset + 6], e.Buffer[thisDataOffset + 7] }, 0);
+                        token.tid = BitConverter.ToInt32(e.Buffer, thisDataOffset);
+                        token.leftLen = BitConverter.ToInt32(e.Buffer, thisDataOffset + 4);
                         if (Debug) this.msg("Starting process data 0, Tid: " + token.tid.ToString() + "; len: " + token.leftLen.ToString());
 
                         // A negative or oversized length would make the body reads below
@@ -716,8 +716,8 @@ namespace DordaTec
                                 // Advance past the finished body. Example: 100 bytes left with a
                                 // 30-byte remainder gives offset +30 and length 70 for the next
                                 // frame.
-                                thisDataOffset += ((int)token.leftLen);
-                                length -= ((int)token.leftLen);
+                                thisDataOffset += token.leftLen;
+                                length -= token.leftLen;
 
                                 goto case ReceiveToken.StateReceiveEnd;
                             }
@@ -726,7 +726,6 @@ namespace DordaTec
                 case ReceiveToken.StateReceiveEnd:
                     {
                         token.stream.Position = 0;
-                        byte[] msgd = new byte[token.stream.Length];
                         // The listener receives the stream itself, so token.stream is replaced
                         // with a new MemoryStream at the next Begin and is never reused.
                         received(token.tid, token.stream);
@@ -747,22 +746,22 @@ namespace DordaTec
             // ReceiveAsync returns false when it finishes synchronously. In that case no Completed
             // event fires, so the result is handled here by recursion. An exception means the
             // socket was closed or replaced, so this receive loop ends.
-            bool rZero = false;
+            bool willRaiseEvent = false;
             try
             {
-                rZero = listenSocket.ReceiveAsync(e);
+                willRaiseEvent = clientSocket.ReceiveAsync(e);
             }
             catch
             {
                 return;
             }
-            if (rZero == false) Receive_Completed(e);
+            if (willRaiseEvent == false) Receive_Completed(e);
         }
 
         private void receiveError(SocketAsyncEventArgs e, string result)
         {
 
-            listenSocket.Close();
+            clientSocket.Close();
             this.msg("TCPClientError", "(" + e.UserToken.ToString() + ")" + "lost connection(" + result + "), will reconnect.");
             LogsRecord.write("TcpClientReceiveError", result);
             System.Threading.Thread.Sleep(1000);
@@ -771,7 +770,7 @@ namespace DordaTec
 
         private void received(int tid,Stream s)
         {
-            // A tid of -8 marks a keep-alive frame. It is used by heartbet_call and is never
+            // A tid of -8 marks a keep-alive frame. It is used by heartbeat_call and is never
             // passed to listeners.
             if (tid == -8)
             {
@@ -835,7 +834,7 @@ namespace DordaTec
             get { return _serverip; }
         }
 
-        private void heartbet_call(object sender)
+        private void heartbeat_call(object sender)
         {
             DateTime nowt = DateTime.Now;
             TimeSpan ts = nowt.Subtract(actTime);
