@@ -248,9 +248,7 @@ namespace DordaTec
             // While disabled every address is let in, including blacklisted ones.
             if (!config.Enabled) return true;
 
-            string
-
-            ip2 = "";
+            string ip2 = "";
             try
             {
                 ip2 = ip.Split(':')[0];
@@ -298,9 +296,7 @@ namespace DordaTec
                         sb.AppendLine(key + ", " + config.Blacklist[key].ToString());
                     }
 
-                string s = sb.ToString();
-                sb = null;
-                return s;
+                return sb.ToString();
             }
         }
 
@@ -317,9 +313,7 @@ namespace DordaTec
                         sb.AppendLine(key + ", " + config.WhiteList[key].ToString());
                     }
 
-                string s = sb.ToString();
-                sb = null;
-                return s;
+                return sb.ToString();
             }
         }
 

@@ -656,7 +656,7 @@ namespace DordaTec
                 else
                 {
                     //同步方式处理
-                    addReceiveEvent(tid, data, s);
+                    raiseReceiveEvent(tid, data, s);
                 }
             }
         }
@@ -678,7 +678,7 @@ namespace DordaTec
                 _dataLen = data.Length.ToString();
                 _from = s.RemoteEndPoint.ToString();
                 _tid = ((receiveDataClass)o).tid;
-                addReceiveEvent(_tid, data, s);
+                raiseReceiveEvent(_tid, data, s);
             }
             catch (Exception ex)
             {
@@ -692,7 +692,7 @@ namespace DordaTec
         /// <param name="tid"></param>
         /// <param name="data"></param>
         /// <param name="s"></param>
-        private void addReceiveEvent(int tid, Stream data, Socket s)
+        private void raiseReceiveEvent(int tid, Stream data, Socket s)
         {
             data.Position = 0;
             try
@@ -739,7 +739,7 @@ namespace DordaTec
             int len = (int)stream.Length;
             byte[] buffer = new byte[len + 8];
             BitConverter.GetBytes(tid).CopyTo(buffer, 0);
-            BitConverter.GetBytes((int)len).CopyTo(buffer, 4);
+            BitConverter.GetBytes(len).CopyTo(buffer, 4);
 
             stream.Position = 0;
             for (int got = 0, n = 1; n > 0 && got < len; got += n) n = stream.Read(buffer, 8 + got, len - got);
@@ -766,7 +766,7 @@ namespace DordaTec
                     LogsRecord.write("addArgsToSendPool", "Add Args to send pool....");
                 }
             }
-            arg.SetBuffer(buffer, 0, (int)len + 8);
+            arg.SetBuffer(buffer, 0, len + 8);
             arg.UserToken = tid;
             try
             {
