@@ -74,8 +74,6 @@ namespace CommunalClass
         {
             try
             {
-                string extention = Path.GetExtension(filePath).ToLower();
-
                 if (File.Exists(filePath))
                 {
                     System.Diagnostics.FileVersionInfo f = System.Diagnostics.FileVersionInfo.GetVersionInfo(filePath);

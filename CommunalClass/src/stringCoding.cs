@@ -11,11 +11,11 @@ namespace CommunalClass
     {
         #region MD5加密
 
-        private static string move = "<MD5_SALT>";
+        private static string salt = "<MD5_SALT>";
         public static string GetMD5(string orgString)
         {
             System.Security.Cryptography.MD5CryptoServiceProvider md5CSP = new System.Security.Cryptography.MD5CryptoServiceProvider();
-            byte[] byteStr = System.Text.Encoding.Default.GetBytes(move + orgString);
+            byte[] byteStr = System.Text.Encoding.Default.GetBytes(salt + orgString);
             byte[] hash = md5CSP.ComputeHash(byteStr);
             md5CSP.Clear();
 
